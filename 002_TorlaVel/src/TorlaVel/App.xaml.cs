@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
 using CommandServer;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Controls.Primitives;
 using System.Globalization;
 
@@ -164,6 +164,7 @@ namespace TorlaVel
                 base.OnStartup(e);
 
                 notifyIcon = (TaskbarIcon)FindResource("TrayIcon");
+                notifyIcon.ForceCreate();
 
                 iconContext = new TrayIconViewModel();
                 iconContext.Disconnected += Disconnect;
@@ -182,6 +183,7 @@ namespace TorlaVel
                 };
 
                 server = new Server(settings);
+                server.Connected += ClientConnected;
 
                 int xp = (int)TorlaVel.Properties.Settings.Default["xSensitivity"];
                 int yp = (int)TorlaVel.Properties.Settings.Default["ySensitivity"];

@@ -15,7 +15,7 @@ namespace TorlaVel
                 handler(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        private MainWindow settingsWindow;
+        private CustomSettings settingsWindow;
         private About aboutWindow;
         private string iconPath;
         private string toolTipMessage;
@@ -93,7 +93,7 @@ namespace TorlaVel
                     CanExecuteFunc = () => settingsWindow == null || settingsWindow.IsLoaded == false,
                     CommandAction = () =>
                     {
-                        settingsWindow = new MainWindow();
+                        settingsWindow = new CustomSettings(UserSettingsUtils.GetHeadset((string)Properties.Settings.Default["selectedHeadset"]));
                         Application.Current.MainWindow = settingsWindow;
                         settingsWindow.Show();
                     }
