@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using TorlaVel;
 using Xunit;
 
@@ -44,16 +46,35 @@ namespace TorlaVel.Tests
         }
 
         [Fact]
+        public void ProfilesReadTheSameUnderDecimalCommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.441f, UserSettingsUtils.GetHeadset("Default").kx1);
+                Assert.Equal(0.156f, UserSettingsUtils.GetAllHeadsets()[0].ky2);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void SavedCustomProfileComesBack()
         {
             Headset saved = UserSettingsUtils.GetHeadset("Custom");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             try
             {
-                UserSettingsUtils.SaveHeadsetConfig(new Headset
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Assert.True(UserSettingsUtils.SaveHeadsetConfig(new Headset
                 {
                     Type = "Custom", Name = "Custom", kx1 = 0.3f, kx2 = 0.2f, screenToLenseDistance = 40,
                     fovOuter = 51, fovInner = 52, fovTop = 53, fovBottom = 54, verticalAlign = "Top", trayToLensCenterDistance = 30
-                });
+                }));
+                Thread.CurrentThread.CurrentCulture = culture;
 
                 Headset custom = UserSettingsUtils.GetHeadset("Custom");
                 Assert.Equal(0.3f, custom.ky1);
@@ -61,9 +82,11 @@ namespace TorlaVel.Tests
                 Assert.Equal(new[] { 40, 51, 52, 53, 54, 30 }, new[] { custom.screenToLenseDistance, custom.fovOuter,
                     custom.fovInner, custom.fovTop, custom.fovBottom, custom.trayToLensCenterDistance });
                 Assert.Equal("Top", custom.verticalAlign);
+                Assert.False(UserSettingsUtils.SaveHeadsetConfig(new Headset { Type = "Unknown" }));
             }
             finally
             {
+                Thread.CurrentThread.CurrentCulture = culture;
                 UserSettingsUtils.SaveHeadsetConfig(saved);
             }
         }

@@ -93,7 +93,7 @@ namespace TorlaVel
                     CanExecuteFunc = () => settingsWindow == null || settingsWindow.IsLoaded == false,
                     CommandAction = () =>
                     {
-                        settingsWindow = new CustomSettings(UserSettingsUtils.GetHeadset((string)Properties.Settings.Default["selectedHeadset"]));
+                        settingsWindow = new CustomSettings(UserSettingsUtils.GetHeadset((string)Properties.Settings.Default["selectedHeadset"]) ?? UserSettingsUtils.GetHeadset("Default"));
                         Application.Current.MainWindow = settingsWindow;
                         settingsWindow.Show();
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using System.Security.Cryptography;
@@ -71,10 +72,10 @@ namespace TorlaVel
                         {
                             Type = h.Element("Type").Value,
                             Name = h.Element("Name").Value,
-                            kx1 = float.Parse(h.Element("k1").Value),
-                            ky1 = float.Parse(h.Element("k1").Value),
-                            kx2 = float.Parse(h.Element("k2").Value),
-                            ky2 = float.Parse(h.Element("k2").Value),
+                            kx1 = float.Parse(h.Element("k1").Value, CultureInfo.InvariantCulture),
+                            ky1 = float.Parse(h.Element("k1").Value, CultureInfo.InvariantCulture),
+                            kx2 = float.Parse(h.Element("k2").Value, CultureInfo.InvariantCulture),
+                            ky2 = float.Parse(h.Element("k2").Value, CultureInfo.InvariantCulture),
                             screenToLenseDistance = int.Parse(h.Element("screenToLenseD").Value),
                             fovOuter = int.Parse(h.Element("fovO").Value),
                             fovInner = int.Parse(h.Element("fovI").Value),
@@ -92,8 +93,8 @@ namespace TorlaVel
             try
             {
                 var headsetElement = XDocument.Load("AlnotixVrProfiles.xml").Descendants("Headset").First(h => h.Element("Type").Value == type);
-                var klens = float.Parse(headsetElement.Element("k1").Value);
-                var krayt = float.Parse(headsetElement.Element("k2").Value);
+                var klens = float.Parse(headsetElement.Element("k1").Value, CultureInfo.InvariantCulture);
+                var krayt = float.Parse(headsetElement.Element("k2").Value, CultureInfo.InvariantCulture);
                 return new Headset
                 {
                     Type = headsetElement.Element("Type").Value,
@@ -114,14 +115,14 @@ namespace TorlaVel
             catch (Exception) { return null; }            
         }
 
-        public static void SaveHeadsetConfig(Headset headset)
+        public static bool SaveHeadsetConfig(Headset headset)
         {
             try
             {
                 var xDoc = XDocument.Load("AlnotixVrProfiles.xml");
                 var headsetElement = xDoc.Descendants("Headset").First(h => h.Element("Type").Value == headset.Type);
-                headsetElement.Element("k1").Value = headset.kx1.ToString();
-                headsetElement.Element("k2").Value = headset.kx2.ToString();
+                headsetElement.Element("k1").Value = headset.kx1.ToString(CultureInfo.InvariantCulture);
+                headsetElement.Element("k2").Value = headset.kx2.ToString(CultureInfo.InvariantCulture);
                 headsetElement.Element("screenToLenseD").Value = headset.screenToLenseDistance.ToString();
                 headsetElement.Element("fovO").Value = headset.fovOuter.ToString();
                 headsetElement.Element("fovI").Value = headset.fovInner.ToString();
@@ -131,8 +132,9 @@ namespace TorlaVel
                 headsetElement.Element("trayToLensCenterD").Value = headset.trayToLensCenterDistance.ToString();
 
                 xDoc.Save("AlnotixVrProfiles.xml");
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
     }
 }

@@ -216,7 +216,7 @@ namespace TorlaVel
 
         private void saveBtn_Click(object sender, RoutedEventArgs e)
         {
-            UserSettingsUtils.SaveHeadsetConfig(new Headset
+            bool saved = UserSettingsUtils.SaveHeadsetConfig(new Headset
             {
                 Type = "Custom",
                 Name = "Custom",
@@ -232,9 +232,12 @@ namespace TorlaVel
                 verticalAlign = GetSelectedAlign(),
                 trayToLensCenterDistance = (int)trayToLensSlider.Value
             });
-            Properties.Settings.Default["selectedHeadset"] = "Custom";
-            Properties.Settings.Default.Save();
-            saveBtn.IsEnabled = false;
+            if (saved)
+            {
+                Properties.Settings.Default["selectedHeadset"] = "Custom";
+                Properties.Settings.Default.Save();
+                saveBtn.IsEnabled = false;
+            }
             uint w, h;
             float xdpi, ydpi;
             CheckGetFromUI(out w, out h, out xdpi, out ydpi);
@@ -348,7 +351,7 @@ namespace TorlaVel
         protected override void OnClosing(CancelEventArgs e)
         {
             string lastSavedHeadset = Properties.Settings.Default["selectedHeadset"] as string;
-            ApplyLastSavedChanges(UserSettingsUtils.GetHeadset(lastSavedHeadset));
+            ApplyLastSavedChanges(UserSettingsUtils.GetHeadset(lastSavedHeadset) ?? headsetFromXml);
             base.OnClosing(e);
         }
     }
