@@ -61,7 +61,7 @@ namespace TorlaVel
         private static extern int GetCaptureMonitor();
         
         [DllImport("ScreenCaptureLib.dll", EntryPoint = "SetCaptureMonitor", CallingConvention = CallingConvention.StdCall)]
-        private static extern void SetCaptureMonitor(int encoder);
+        private static extern void SetCaptureMonitor(int monitor);
 
 
         [DllImport("ScreenCaptureLib.dll", EntryPoint = "GetDistortionCorrectionCoefs", CallingConvention = CallingConvention.StdCall)]

@@ -93,16 +93,16 @@ namespace TorlaVel
             try
             {
                 var headsetElement = XDocument.Load("AlnotixVrProfiles.xml").Descendants("Headset").First(h => h.Element("Type").Value == type);
-                var klens = float.Parse(headsetElement.Element("k1").Value, CultureInfo.InvariantCulture);
-                var krayt = float.Parse(headsetElement.Element("k2").Value, CultureInfo.InvariantCulture);
+                var k1 = float.Parse(headsetElement.Element("k1").Value, CultureInfo.InvariantCulture);
+                var k2 = float.Parse(headsetElement.Element("k2").Value, CultureInfo.InvariantCulture);
                 return new Headset
                 {
                     Type = headsetElement.Element("Type").Value,
                     Name = headsetElement.Element("Name").Value,
-                    kx1 = klens,
-                    ky1 = klens,
-                    kx2 = krayt,
-                    ky2 = krayt,
+                    kx1 = k1,
+                    ky1 = k1,
+                    kx2 = k2,
+                    ky2 = k2,
                     screenToLenseDistance = int.Parse(headsetElement.Element("screenToLenseD").Value),
                     fovOuter = int.Parse(headsetElement.Element("fovO").Value),
                     fovInner = int.Parse(headsetElement.Element("fovI").Value),
