@@ -13,7 +13,6 @@ namespace TorlaVel
         {
             float sizeInMmX = GetSizeInMm(deviceX, xdpi);
             float sizeInMmY = GetSizeInMm(deviceY, ydpi);
-            float sizeInMm = sizeInMmY;
 
             scaleX = (float)((Math.Tan(ConvertToRadians(fovO)) + Math.Tan(ConvertToRadians(fovI))) * screenToLensD / sizeInMmX);
             scaleY = (float)((Math.Tan(ConvertToRadians(fovT)) + Math.Tan(ConvertToRadians(fovB))) * screenToLensD / sizeInMmY);
@@ -27,7 +26,7 @@ namespace TorlaVel
             if (vAlign != "Center")
             {
                 deltaY = sizeInMmY / 2 - trayToLensCenterD;
-                deltaY = deltaY / sizeInMm;
+                deltaY = deltaY / sizeInMmY;
                 if (vAlign == "Bottom")
                 {
                     deltaY = deltaY * -1.0f;
@@ -41,7 +40,7 @@ namespace TorlaVel
 
         public static float GetSizeInMm(uint sizeInPixels, float dpi)
         {
-            return ((float)sizeInPixels / dpi) * 25.4f;
+            return (sizeInPixels / dpi) * 25.4f;
         }
 
         public static double ConvertToRadians(double angle)

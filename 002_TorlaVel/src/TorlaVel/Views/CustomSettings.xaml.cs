@@ -180,7 +180,7 @@ namespace TorlaVel
             {
                 deviceX = result;
             }
-            deviceY = 0;;
+            deviceY = 0;
             if (uint.TryParse(phoneHeightBox.Text, out result))
             {
                 deviceY = result;
